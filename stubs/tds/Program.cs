@@ -293,9 +293,8 @@ class Session
 				{
 					return (type, Epoch.AddDays(BitConverter.ToInt32(bytes, 0)).AddMilliseconds(BitConverter.ToUInt32(bytes, 4) * 10 / 3.0));
 				}
-				var buffer = new byte[8];
-				bytes.CopyTo(buffer, 0);
-				var number = BitConverter.ToInt64(buffer);
+				long number = length == 1 ? bytes[0] : length == 2 ? BitConverter.ToInt16(bytes) :
+					length == 4 ? BitConverter.ToInt32(bytes) : BitConverter.ToInt64(bytes);
 				return (type, code == 0x68 ? number != 0 : number);
 			}
 			case 0xE7:
