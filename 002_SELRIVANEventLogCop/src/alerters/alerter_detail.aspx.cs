@@ -13,7 +13,6 @@ namespace SELRIVAN.EventLogCop.alerters
 	public class alerter_detail : System.Web.UI.Page
 	{
 		protected System.Web.UI.WebControls.CheckBox _enabled;
-		protected System.Web.UI.WebControls.TextBox _mailto;
 		protected System.Web.UI.WebControls.TextBox _subject;
 		protected System.Web.UI.WebControls.Button _btnSave;
 		protected System.Web.UI.WebControls.Button _btnDel;
