@@ -31,11 +31,13 @@ public class ServiceTests
 	[Fact]
 	public void ServiceStoresNewEntriesAndMailsTheMatchingOne()
 	{
-		var log = Stand.Unique("CopSvc");
+		var log = Stand.Unique("L");
 		var subject = Stand.Unique("service ");
 		Stand.WriteEntry(log, "log created", EventLogEntryType.Information, 1);
 		var source = Stand.SaveCollector(log, 1, "", true);
 		var alerter = Stand.SaveAlerter(true, source, 0, "disk", "", -1, "", subject, 5);
+		var missing = Stand.SaveCollector(Stand.Unique("NoSuchLog"), 1, "", true);
+		var since = DateTime.Now;
 		var service = StartService(Bin);
 		try
 		{
@@ -49,11 +51,13 @@ public class ServiceTests
 			Assert.Contains("Subject: EventLogCop: " + subject, Stand.Mails(match.Message)[0]);
 			Assert.Equal("1", Stand.Query(stored + other.Message + "'"));
 			Assert.Empty(Stand.Mails(other.Message));
+			Assert.Single(Stand.ApplicationLog(since, "An error occured during collecting events (Collector ID " + missing + ")"));
 		}
 		finally
 		{
 			StopService(service);
 			Stand.Save("sp20_delCollector", source);
+			Stand.Save("sp20_delCollector", missing);
 			Stand.Save("sp10_delAlerter", alerter);
 		}
 	}

@@ -17,7 +17,7 @@ public class SiteTests
 	[Fact]
 	public void AlertersAreSavedListedShownAndDeleted()
 	{
-		var log = Stand.Unique("CopSite");
+		var log = Stand.Unique("L");
 		var collector = Stand.SaveCollector(log, 5, "", false);
 		var name = Stand.Unique("site ");
 		var page = new Browser().Get("/alerters/alerter_detail.aspx");
@@ -51,7 +51,7 @@ public class SiteTests
 	[Fact]
 	public void CollectorsAreFoundSavedShownAndDeleted()
 	{
-		var log = Stand.Unique("CopSite");
+		var log = Stand.Unique("L");
 		Stand.WriteEntry(log, "log created", EventLogEntryType.Information, 1);
 		var page = new Browser().Get("/collectors/collector_detail.aspx");
 		Assert.Contains("showMsg('collector_detail02.shtm'", page.Post("_btnSearch", "Search", "_computer1", "").Html);

@@ -19,6 +19,7 @@ static class Stand
 	public static readonly string Db = ConfigurationManager.AppSettings["dbc.ConnectionString"];
 	public const string MailFolder = "/tmp/eventlogcop/mail/new";
 
+	/// <summary>A fresh name; with a short prefix, as a log name its first eight characters (all that Mono compares) stay apart from other logs.</summary>
 	public static string Unique(string prefix)
 	{
 		return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);

@@ -196,7 +196,7 @@ class Session
 			w.Write(0);
 			Done(w, 0xFE, 0, 0);
 		}
-		catch (MySqlException e)
+		catch (Exception e)
 		{
 			Error(w, 0xFE, e.Message);
 		}
@@ -261,7 +261,7 @@ class Session
 			}
 			Done(w, 0xFD, 0, 0);
 		}
-		catch (MySqlException e)
+		catch (Exception e)
 		{
 			Error(w, 0xFD, e.Message);
 		}
