@@ -92,11 +92,11 @@ public class ServiceTests
 		cop.Start();
 		Thread.Sleep(3000);
 		Stand.Save("sp10_delAlerter", -1);
-		Assert.NotEqual("0", Stand.Query("SELECT s.Value FROM Setting s WHERE s.Name = 'pendingreq'"));
+		Assert.NotEqual("0", Stand.PendingRequests());
 		var since = DateTime.Now;
 		cop.Refresh();
 		cop.Stop();
 		Assert.Single(Stand.ApplicationLog(since, "Service was successfully refreshed."));
-		Assert.Equal("0", Stand.Query("SELECT s.Value FROM Setting s WHERE s.Name = 'pendingreq'"));
+		Assert.Equal("0", Stand.PendingRequests());
 	}
 }

@@ -4,11 +4,6 @@ using Xunit;
 
 public class SiteTests
 {
-	static string PendingRequests()
-	{
-		return Stand.Query("SELECT s.Value FROM Setting s WHERE s.Name = 'pendingreq'");
-	}
-
 	static string Selected(string value)
 	{
 		return "<option selected=\"selected\" value=\"" + value + "\">";
@@ -24,11 +19,11 @@ public class SiteTests
 		Assert.Contains("localhost\\" + log + "</option>", page.Html);
 		Assert.Contains(">Error</option>", page.Html);
 
-		var pending = int.Parse(PendingRequests());
+		var pending = int.Parse(Stand.PendingRequests());
 		page.Post("_btnSave", "Save", "_name", name, "_mailTo", "ops@localhost", "_collector", collector.ToString());
 		Assert.Contains("showMsg('save01.shtm'", page.Html);
 		var id = Stand.Query("SELECT a.ID FROM Alerter a WHERE a.Name = '" + name + "'");
-		Assert.Equal(pending + 1, int.Parse(PendingRequests()));
+		Assert.Equal(pending + 1, int.Parse(Stand.PendingRequests()));
 		Assert.Contains("alerter_detail.aspx?id=" + id + "\">" + name + "</a>", new Browser().Get("/alerters/alerter_list.aspx").Html);
 
 		var shown = new Browser().Get("/alerters/alerter_detail.aspx?id=" + id);
@@ -45,7 +40,7 @@ public class SiteTests
 		shown.Post("_btnDel", "Delete");
 		Assert.EndsWith("/alerters/alerter_list.aspx", shown.Url.AbsolutePath);
 		Assert.DoesNotContain(name, shown.Html);
-		Assert.Equal(pending + 2, int.Parse(PendingRequests()));
+		Assert.Equal(pending + 2, int.Parse(Stand.PendingRequests()));
 	}
 
 	[Fact]

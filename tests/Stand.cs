@@ -73,6 +73,11 @@ static class Stand
 		return output;
 	}
 
+	public static string PendingRequests()
+	{
+		return Query("SELECT s.Value FROM Setting s WHERE s.Name = 'pendingreq'");
+	}
+
 	public static EventLogEntry WriteEntry(string log, string message, EventLogEntryType type, int eventId)
 	{
 		var source = log + "App";
@@ -107,7 +112,7 @@ static class Stand
 		return condition();
 	}
 
-	/// <summary>Runs a program of the build under Mono, as a user would.</summary>
+	/// <summary>Runs a command as a user would, with MONO_IOMAP set and no input.</summary>
 	public static Process Run(string command, string arguments)
 	{
 		var start = new ProcessStartInfo(command, arguments)
