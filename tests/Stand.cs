@@ -96,8 +96,16 @@ static class Stand
 
 	public static string[] ApplicationLog(DateTime since, string text)
 	{
-		return new EventLog("Application").Entries.Cast<EventLogEntry>()
-			.Where(e => e.TimeGenerated >= since.AddSeconds(-1) && e.Message.Contains(text)).Select(e => e.Message).ToArray();
+		try
+		{
+			return new EventLog("Application").Entries.Cast<EventLogEntry>()
+				.Where(e => e.TimeGenerated >= since.AddSeconds(-1) && e.Message.Contains(text)).Select(e => e.Message).ToArray();
+		}
+		catch (Exception)
+		{
+			// No entry yet, or the service is still writing its file: WaitFor reads again.
+			return new string[0];
+		}
 	}
 
 	public static bool WaitFor(Func<bool> condition, int seconds)
