@@ -59,6 +59,8 @@ public class SiteTests
 		var id = Stand.Query("SELECT s.ID FROM Source s WHERE s.Log = '" + log + "'");
 		Assert.Equal("90", Stand.Query("SELECT s.`Interval` FROM Source s WHERE s.ID = " + id));
 		Assert.Contains("collector_detail.aspx?id=" + id + "\">localhost</a>", new Browser().Get("/collectors/collector_list.aspx").Html);
+		Stand.Query("UPDATE Source s SET s.`Accessible` = 0, s.LastError = CONCAT('Log ', CHAR(34), 'x', CHAR(34), ' <gone>') WHERE s.ID = " + id);
+		Assert.Contains("title=\"Log &quot;x&quot; &lt;gone&gt;\"", new Browser().Get("/collectors/collector_list.aspx").Html);
 
 		page.Post("_access", "on", "__EVENTTARGET", "_access", "_mailto", "ops@localhost", "_subject", "site");
 		page.Post("_btnSave", "Save");

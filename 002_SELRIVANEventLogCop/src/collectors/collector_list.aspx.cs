@@ -42,14 +42,14 @@ namespace SELRIVAN.EventLogCop.collectors
 		}
 
 		/// <summary>
-		/// When the collector is not accessible, lastError is placed in the icon's title attribute
+		/// When the collector is not accessible, lastError is HTML-encoded into the icon's title attribute
 		/// so it shows as hover text.
 		/// </summary>
 		protected string GetAccessible(bool accessible, string lastError) {
 			if (accessible) 
 				return "<img src=\"/img/ico_true.gif\" width=\"22\" height=\"16\">";
 			else
-				return "<img src=\"/img/ico_false.gif\" width=\"22\" height=\"16\" title=\"" + lastError + "\">";
+				return "<img src=\"/img/ico_false.gif\" width=\"22\" height=\"16\" title=\"" + Server.HtmlEncode(lastError) + "\">";
 		}
 		#region Web Form Designer generated code
 		override protected void OnInit(EventArgs e)
