@@ -86,6 +86,28 @@ public class ServiceTests
 	}
 
 	[Fact]
+	public void StartWithANullSettingFailsOnceAndTheRetryStarts()
+	{
+		var cop = new Cop();
+		var since = DateTime.Now;
+		Stand.Query("UPDATE Setting s SET s.Value = NULL WHERE s.Name = 'mailfrom'");
+		try
+		{
+			cop.Start();
+		}
+		finally
+		{
+			Stand.Query("UPDATE Setting s SET s.Value = 'eventlogcop@localhost' WHERE s.Name = 'mailfrom'");
+		}
+		Assert.Contains("loading initial settings", Assert.Single(Stand.ApplicationLog(since, "Sql database is not accessible")));
+		// A second start runs Init0 as its retry timer does.
+		cop.Start();
+		Thread.Sleep(3000);
+		cop.Stop();
+		Assert.Single(Stand.ApplicationLog(since, "Sql database is not accessible"));
+	}
+
+	[Fact]
 	public void RefreshWithPendingRequestsRebuildsAndClearsThem()
 	{
 		var cop = new Cop();

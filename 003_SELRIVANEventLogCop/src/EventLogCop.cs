@@ -159,6 +159,8 @@ namespace SELRIVAN.EventLogCop
 			}
 			catch (Exception ex)
 			{		
+				// Closed here so that the retry in Init0 can open it again.
+				_dbc.Close();
 				string msg = "An error occured during loading initial settings from database." +
 					"\n\nException message: " + ex.Message;
 				
