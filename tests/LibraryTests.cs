@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using SELRIVAN.EventLogCop;
 using Xunit;
 
@@ -74,6 +75,30 @@ public class LibraryTests
 		var source = Stand.Query("SELECT CONCAT(s.Accessible, ':', s.LastError) FROM Source s WHERE s.ID = " + id);
 		Assert.StartsWith("0:", source);
 		Assert.Contains(errors[0].ErrorMessage, source);
+	}
+
+	[Fact]
+	public void CollectorRunsThatOverlapStoreEachEntryOnce()
+	{
+		var log = Stand.Unique("L");
+		for (int i = 0; i < 50; i++)
+		{
+			Stand.WriteEntry(log, "entry " + i, EventLogEntryType.Information, i);
+		}
+		var id = Stand.SaveCollector(log, 5, "", false);
+		var errors = new List<ErrorEventArgs>();
+		var collector = new Collector(id, Stand.Db, new AlerterCollection(Stand.Db));
+		collector.CollectorError += (s, e) => errors.Add(e);
+		collector.InitializeCollector();
+		collector.Interval.Stop();
+		// The entries leave the last minute, which every run leaves for later.
+		Thread.Sleep(61000);
+		var runs = new[] { new Thread(() => collector.Collect()), new Thread(() => collector.Collect()) };
+		Array.ForEach(runs, run => run.Start());
+		Array.ForEach(runs, run => run.Join());
+
+		Assert.Empty(errors);
+		Assert.Equal("50", Stand.Query("SELECT COUNT(*) FROM EventLogEntry e WHERE e.rSource = " + id));
 	}
 
 	[Fact]

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Data; 
 using System.Data.SqlClient; 
 using System.Diagnostics; 
+using System.Runtime.CompilerServices;
 using System.Timers;
 
 namespace SELRIVAN.EventLogCop
@@ -200,8 +201,10 @@ namespace SELRIVAN.EventLogCop
 		}
 
         ///<summary>
-        ///  This method performs the work of the collector
+        ///  This method performs the work of the collector. Runs one at a time, so a timer
+        ///  callback that comes during a run waits for it and then reads only what is newer.
         ///</summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public virtual void Collect()
 		{
 			// Copies entries in the window [_lastRun, now - 1 minute) to the database and passes
@@ -232,6 +235,7 @@ namespace SELRIVAN.EventLogCop
 								newRecords.Add(entry);
 							}
 						}
+						elog.Close();
 
 						//Open DB connection
 						if(_dbc.State != ConnectionState.Open)
