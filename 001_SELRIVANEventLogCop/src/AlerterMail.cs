@@ -3,6 +3,7 @@ using System.Collections;
 using System.Diagnostics; 
 using System.Data; 
 using System.Data.SqlClient; 
+using System.Runtime.CompilerServices;
 using System.Web.Mail; 
 
 namespace SELRIVAN.EventLogCop
@@ -157,8 +158,9 @@ namespace SELRIVAN.EventLogCop
 
 		/// <summary>
 		/// Mails when an entry from a watched source passes every set filter, at most _maxCount per
-		/// calendar day.
+		/// calendar day. Collectors call it from their own timers, so it runs one call at a time.
 		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Process(int source, EventLogEntry entry)
 		{
 			// The first call on a new day resets the count, so the cap is per local date, not per
