@@ -129,6 +129,8 @@ namespace SELRIVAN.EventLogCop.alerters
 				} else
 					_runJavaScript.Text = "showMsg('/alerters/alerter_detail01.shtm','',true)";
 			}
+			dr.Close();
+			cn.Close();
 		}
 
 		/// <summary>
