@@ -87,10 +87,10 @@ namespace SELRIVAN.EventLogCop.collectors
 					{		
 						// Lists the logs on the stored computer. On any failure, only the stored
 						// log name is offered, so the saved choice stays selectable.
-						EventLog[] cl = System.Diagnostics.EventLog.GetEventLogs(cmd.Parameters["@NetworkName"].Value.ToString());
-						for(int x=0;x<cl.Length;x++) 
+						EventLog[] logs = System.Diagnostics.EventLog.GetEventLogs(cmd.Parameters["@NetworkName"].Value.ToString());
+						for(int x=0;x<logs.Length;x++) 
 						{
-							_log.Items.Add(new ListItem(cl[x].Log));
+							_log.Items.Add(new ListItem(logs[x].Log));
 						}
 					} catch {
 						_log.Items.Add(new ListItem(cmd.Parameters["@Log"].Value.ToString()));
@@ -110,17 +110,17 @@ namespace SELRIVAN.EventLogCop.collectors
 					// _hours and the remainder to _minutes. For example, 135 gives 2 and 15,
 					// selecting "02" and "15". A remainder other than 0, 15, 30 or 45 matches no
 					// item.
-					int minutes = (int)cmd.Parameters["@Interval"].Value / 60;
-					int seconds = (int)cmd.Parameters["@Interval"].Value % 60;
+					int hours = (int)cmd.Parameters["@Interval"].Value / 60;
+					int minutes = (int)cmd.Parameters["@Interval"].Value % 60;
 					foreach(ListItem li in _hours.Items) 
 					{
 						// The comparison is numeric because item values are zero-padded, such as
 						// "02".
-						if (int.Parse(li.Value) == minutes) li.Selected = true; 
+						if (int.Parse(li.Value) == hours) li.Selected = true; 
 					}
 					foreach(ListItem li in _minutes.Items) 
 					{
-						if (int.Parse(li.Value) == seconds) li.Selected = true; 
+						if (int.Parse(li.Value) == minutes) li.Selected = true; 
 					}
 					_hours.Enabled = true;
 					_minutes.Enabled = true;
@@ -155,16 +155,16 @@ namespace SELRIVAN.EventLogCop.collectors
 			{
 				// Prefixing "0" and keeping the last two characters pads to two digits: 7 becomes
 				// "07", and 12 goes from "012" to "12".
-				string implicitacionString = "0"+x.ToString(); 
-				implicitacionString = implicitacionString.Substring(implicitacionString.Length -2);
-				_hours.Items.Add(new ListItem(implicitacionString));
+				string twoDigits = "0"+x.ToString(); 
+				twoDigits = twoDigits.Substring(twoDigits.Length -2);
+				_hours.Items.Add(new ListItem(twoDigits));
 			}
 			_minutes.Items.Clear();
 			for(int x=0;x<=45;x+=15) 
 			{
-				string implicitacionString = "0"+x.ToString(); 
-				implicitacionString = implicitacionString.Substring(implicitacionString.Length -2);
-				_minutes.Items.Add(new ListItem(implicitacionString));
+				string twoDigits = "0"+x.ToString(); 
+				twoDigits = twoDigits.Substring(twoDigits.Length -2);
+				_minutes.Items.Add(new ListItem(twoDigits));
 			}
 		}
 
@@ -176,10 +176,10 @@ namespace SELRIVAN.EventLogCop.collectors
 		{
 			try 
 			{
-				EventLog[] cl = System.Diagnostics.EventLog.GetEventLogs(_computer1.Text);
-				for(int x=0;x<cl.Length;x++) 
+				EventLog[] logs = System.Diagnostics.EventLog.GetEventLogs(_computer1.Text);
+				for(int x=0;x<logs.Length;x++) 
 				{
-					_log.Items.Add(new ListItem(cl[x].Log));
+					_log.Items.Add(new ListItem(logs[x].Log));
 				}
 				_computer2.Text = _computer1.Text;
 				_computer1.Visible = false;
