@@ -144,8 +144,7 @@ namespace SELRIVAN.EventLogCop
 			catch(Exception ex)
 			{
 				_initialized = false;
-				string message = ex.Message;
-				OnAlerterError(new ErrorEventArgs(10, message));
+				OnAlerterError(new ErrorEventArgs(10, ex.Message));
 			}
 			finally
 			{
@@ -237,9 +236,8 @@ namespace SELRIVAN.EventLogCop
 			}
 			catch(Exception ex)
 			{
-				string message = ex.Message;
 				// Error 11 is raised once per failing entry, with no suppression.
-				OnAlerterError(new ErrorEventArgs(11, message));
+				OnAlerterError(new ErrorEventArgs(11, ex.Message));
 			}
 		}
 	}

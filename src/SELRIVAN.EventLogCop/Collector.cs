@@ -178,8 +178,7 @@ namespace SELRIVAN.EventLogCop
 			catch(Exception ex)
 			{
 				_initialized = false;
-				string message = ex.Message;
-				OnCollectorError(new ErrorEventArgs(1, message));
+				OnCollectorError(new ErrorEventArgs(1, ex.Message));
 				OnInitializeError(new EventArgs());
 			}
 			finally
@@ -364,8 +363,7 @@ namespace SELRIVAN.EventLogCop
 					// Only the first error of a streak raises error 2.
 					if(!_processError)
 					{
-						string message = ex.Message;
-						OnCollectorError(new ErrorEventArgs(2, message));
+						OnCollectorError(new ErrorEventArgs(2, ex.Message));
 					}
 					_processError = true;
 				}

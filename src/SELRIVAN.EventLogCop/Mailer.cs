@@ -72,10 +72,9 @@ namespace SELRIVAN.EventLogCop
 			}
 			catch(Exception ex)
 			{
-				string message = ex.Message;
 				// Send failures raise error 90 and are never rethrown, so the caller keeps
 				// running.
-				OnMailError(new ErrorEventArgs(90, message));
+				OnMailError(new ErrorEventArgs(90, ex.Message));
 			}
 		}
 	}
