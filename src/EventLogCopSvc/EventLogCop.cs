@@ -367,7 +367,7 @@ namespace SELRIVAN.EventLogCop
 				EventLog.WriteEntry(msg,EventLogEntryType.Error,95);
 				
 				// disables the alerter
-				_alerters.RemoveAt(alerterId);
+				_alerters.RemoveById(alerterId);
 			}			
 		}
 

@@ -50,10 +50,10 @@ namespace SELRIVAN.EventLogCop
         } 
 
 		/// <summary>
-		/// Removes all alerters whose Id matches, so id is an alerter Id and not a list index.
-		/// Walking backwards keeps the indexes valid while items are removed.
+		/// Removes all alerters whose Id matches. Walking backwards keeps the indexes valid while
+		/// items are removed.
 		/// </summary>
-		public void RemoveAt(int id)
+		public void RemoveById(int id)
 		{
 			for(int i = _alerters.Count - 1; i >= 0; i--)
 			{
